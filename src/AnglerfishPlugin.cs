@@ -1,3 +1,4 @@
+using Anglerfish;
 using BepInEx;
 using BepInEx.Configuration;
 using Dawn;

@@ -1,3 +1,4 @@
+using Anglerfish;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,7 +54,7 @@ public class AnglerfishAI : EnemyAI
     private const float size = 13f;
     public static List<AnglerfishAI> allAnglers = new List<AnglerfishAI>();
 
-    private Color poleGlow = new(1f, 0.96f, 0.86f) * 68.6f;
+    private Color poleGlow = new Color(1f, 0.96f, 0.86f) * 68.6f;
     private static string[] scrapNames = new[] { "Glowing artifact", "Strange artifact", "Unknown artifact", "Ancient artifact", "Radiant relic", "Ancient relic", "Glowing orb", "Shining relic", "THE HOLY BWAH" };
     private float poleLightDimmer = 1f;
     private float poleVolumetricDimmer = 1f;

@@ -1,0 +1,112 @@
+// Stand-in for UnityEngine.AI: the walkable ground is the top of the solid boxes; paths are straight lines
+// between two sampled points; the agent walks toward its destination each frame.
+using System.Linq;
+
+namespace UnityEngine.AI
+{
+    public enum NavMeshPathStatus
+    {
+        PathComplete,
+        PathPartial,
+        PathInvalid
+    }
+
+    public struct NavMeshHit
+    {
+        public Vector3 position;
+        public float distance;
+        public bool hit;
+    }
+
+    public sealed class NavMeshPath
+    {
+        public Vector3[] corners = new Vector3[0];
+        public NavMeshPathStatus status = NavMeshPathStatus.PathInvalid;
+    }
+
+    public static class NavMesh
+    {
+        public const int AllAreas = -1;
+
+        // the nearest point on top of a solid box, unless another box covers it
+        public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
+        {
+            hit = default;
+            BoxCollider[] solid = Physics.Boxes(~0, QueryTriggerInteraction.Ignore).ToArray();
+            float best = maxDistance;
+            foreach (BoxCollider box in solid)
+            {
+                Bounds bounds = box.bounds;
+                var top = new Vector3(Mathf.Clamp(sourcePosition.x, bounds.min.x, bounds.max.x), bounds.max.y, Mathf.Clamp(sourcePosition.z, bounds.min.z, bounds.max.z));
+                float distance = Vector3.Distance(top, sourcePosition);
+                if (distance > best || solid.Any(other => other != box && other.bounds.Contains(top + Vector3.up * 0.05f))) continue;
+                best = distance;
+                hit = new NavMeshHit { position = top, distance = distance, hit = true };
+            }
+            return hit.hit;
+        }
+
+        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
+        {
+            bool found = SamplePosition(sourcePosition, out NavMeshHit from, 2f, areaMask) & SamplePosition(targetPosition, out NavMeshHit to, 2f, areaMask);
+            path.corners = found ? new[] { from.position, to.position } : new Vector3[0];
+            path.status = found ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathInvalid;
+            return found;
+        }
+    }
+
+    public class NavMeshAgent : Behaviour
+    {
+        public float speed = 3.5f;
+        public float acceleration = 8f;
+        public float angularSpeed = 120f;
+        public float radius = 0.5f;
+        public float height = 2f;
+        public float stoppingDistance;
+        public bool updateRotation = true;
+        public bool isStopped;
+        public Vector3 velocity;
+        [System.NonSerialized] private bool hasPath;
+
+        public Vector3 destination { get; private set; }
+        public bool pathPending => false;
+        public bool isOnNavMesh => NavMesh.SamplePosition(transform.position, out _, 1f, NavMesh.AllAreas);
+        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, destination) : 0f;
+
+        public bool SetDestination(Vector3 target)
+        {
+            if (!NavMesh.SamplePosition(target, out NavMeshHit hit, 2f, NavMesh.AllAreas)) return false;
+            destination = hit.position;
+            hasPath = true;
+            return true;
+        }
+
+        public bool CalculatePath(Vector3 targetPosition, NavMeshPath path) => NavMesh.CalculatePath(transform.position, targetPosition, NavMesh.AllAreas, path);
+
+        public bool Warp(Vector3 newPosition)
+        {
+            transform.position = newPosition;
+            hasPath = false;
+            return true;
+        }
+
+        public void ResetPath() => hasPath = false;
+
+        private void Update()
+        {
+            Vector3 to = destination - transform.position;
+            to.y = 0f;
+            float step = speed * Time.deltaTime;
+            if (!hasPath || isStopped || step <= 0f || to.magnitude <= stoppingDistance)
+            {
+                velocity = Vector3.zero;
+                return;
+            }
+            Vector3 next = to.magnitude <= step ? destination : transform.position + to.normalized * step;
+            if (NavMesh.SamplePosition(next, out NavMeshHit ground, 2f, NavMesh.AllAreas)) next.y = ground.position.y;
+            velocity = (next - transform.position) / Time.deltaTime;
+            transform.position = next;
+            if (updateRotation) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(to.normalized, Vector3.up), angularSpeed * Time.deltaTime);
+        }
+    }
+}
