@@ -148,7 +148,8 @@ namespace UnityEngine
                 if (behaviour.awoken) behaviour.Message("OnDestroy");
             }
             destroyed = true;
-            owner.components.Remove(this);
+            // a game object keeps its transform: the rest of its tree and its other components still reach it
+            if (!(this is Transform)) owner.components.Remove(this);
             all.Remove(this);
         }
     }

@@ -5,9 +5,9 @@ using Xunit;
 // the shared setup: the example's moon with the plug-in loaded, and frames run until something holds
 public static class World
 {
-    public static void Landed()
+    public static void Landed(bool lamps = true)
     {
-        Moon.Build();
+        Moon.Build(lamps: lamps);
         Moon.LoadPlugin();
         Moon.Land();
     }
