@@ -148,7 +148,8 @@ namespace UnityEngine
                 if (behaviour.awoken) behaviour.Message("OnDestroy");
             }
             destroyed = true;
-            owner.components.Remove(this);
+            // a destroyed object keeps its transform: the rest of its tree is reached through it
+            if (!(this is Transform)) owner.components.Remove(this);
             all.Remove(this);
         }
     }
