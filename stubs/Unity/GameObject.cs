@@ -112,14 +112,21 @@ namespace UnityEngine
         internal void DestroyTree()
         {
             ForTree(g => g.Running, g => g.Send(b => b.Disable()));
-            ForTree(g => true, g =>
+            var tree = new List<GameObject>();
+            ForTree(g => true, tree.Add);
+            // the transforms go last, so that the tree holds together while its components go
+            foreach (GameObject g in tree)
             {
-                foreach (Component component in g.components.ToList()) component.DestroyComponent();
-                g.destroyed = true;
+                foreach (Component component in g.components.Skip(1).ToList()) component.DestroyComponent();
+            }
+            transform.parent?.children.Remove(transform);
+            foreach (GameObject g in tree)
+            {
+                g.transform.destroyed = g.destroyed = true;
                 live.Remove(g);
                 all.Remove(g);
-            });
-            transform.parent?.children.Remove(transform);
+                all.Remove(g.transform);
+            }
         }
     }
 
