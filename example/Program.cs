@@ -27,7 +27,7 @@ public static class Program
         var volume = AccessTools.FieldRefAccess<SoundManager, float>("currentDiageticVolume");
         int state = -1, shown = 0;
         float nextReport = 0f;
-        for (int frame = 0; frame < 50 * 180 && player.deadBody == null || player.deadBody != null && player.deadBody.gameObject.activeSelf; frame++)
+        for (int frame = 0; frame < 50 * 180 && (player.deadBody == null || player.deadBody.gameObject.activeSelf); frame++)
         {
             // once its lamp lures, the player walks toward it at walking speed
             if (angler.IsLuring() && !player.isPlayerDead)

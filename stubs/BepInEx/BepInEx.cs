@@ -49,7 +49,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -58,7 +57,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true);
         }
@@ -80,8 +79,6 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        public void LogInfo(object data) => Console.WriteLine($"[Info   :{SourceName}] {data}");
-        public void LogWarning(object data) => Console.WriteLine($"[Warning:{SourceName}] {data}");
         public void LogError(object data) => Console.WriteLine($"[Error  :{SourceName}] {data}");
     }
 }
@@ -149,7 +146,7 @@ namespace BepInEx.Configuration
             return entry;
         }
 
-        public void Save()
+        private void Save()
         {
             var file = new StringBuilder();
             foreach (IGrouping<string, ConfigEntryBase> section in entries.GroupBy(e => e.Section))

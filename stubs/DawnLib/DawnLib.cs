@@ -191,7 +191,6 @@ namespace Dawn
                         node = ScriptableObject.CreateInstance<TerminalNode>();
                         node.creatureName = enemy.EnemyType.enemyName;
                         node.displayText = enemy.BestiaryText;
-                        node.creatureFileID = __instance.enemyFiles.Count;
                         __instance.enemyFiles.Add(node);
                     }
                     if (enemy.NameKeyword == null || info == null || __instance.terminalNodes.allKeywords.Any(k => k.word == enemy.NameKeyword)) continue;

@@ -1,6 +1,5 @@
 // Stand-in for Lethal Company's enemy base: states switched through its Rpcs, the AI interval on its owner,
 // its agent moved to the destination it set, hits relayed to the owner, stun counted down, death.
-using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -19,7 +18,6 @@ public class EnemyType : ScriptableObject
 [System.Serializable]
 public class EnemyBehaviourState
 {
-    public string name;
 }
 
 public class AISearchRoutine
@@ -44,7 +42,6 @@ public class ScanNodeProperties : MonoBehaviour
     public string headerText;
     public string subText;
     public int scrapValue;
-    public int nodeType;
 }
 
 public abstract class EnemyAI : NetworkBehaviour

@@ -29,7 +29,6 @@ public class WalkieTalkie : MonoBehaviour
 
 public class DeadBodyInfo : MonoBehaviour
 {
-    public GameNetcodeStuff.PlayerControllerB playerScript;
     public Rigidbody[] bodyParts;
     public Transform attachedTo;
     public Rigidbody attachedLimb;
@@ -70,7 +69,6 @@ namespace GameNetcodeStuff
         public Vector3 externalForces;
         private float cameraUp;
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default, bool setOverrideDropItems = false)
         {
             if (isPlayerDead) return;
@@ -81,7 +79,6 @@ namespace GameNetcodeStuff
             var body = new GameObject("PlayerRagdoll");
             body.transform.SetPositionAndRotation(transform.position + positionOffset, transform.rotation);
             deadBody = body.AddComponent<DeadBodyInfo>();
-            deadBody.playerScript = this;
             // head to feet: head, arms, chest, lower body and legs
             Vector3[] parts = { new Vector3(0f, 1.7f, 0f), new Vector3(-0.4f, 1.2f, 0f), new Vector3(0.4f, 1.2f, 0f), new Vector3(-0.4f, 0.9f, 0f), new Vector3(0.4f, 0.9f, 0f), new Vector3(0f, 1.3f, 0f), new Vector3(0f, 0.9f, 0f), new Vector3(-0.15f, 0.5f, 0f), new Vector3(0.15f, 0.5f, 0f), new Vector3(-0.15f, 0.1f, 0f), new Vector3(0.15f, 0.1f, 0f) };
             deadBody.bodyParts = new Rigidbody[parts.Length];
@@ -92,7 +89,6 @@ namespace GameNetcodeStuff
                 part.transform.localPosition = parts[i];
                 deadBody.bodyParts[i] = part.AddComponent<Rigidbody>();
             }
-            deadBody.bodyParts[0].velocity = bodyVelocity;
         }
 
         public void DropBlood(Vector3 direction = default, bool leaveBlood = true, bool leaveFootprint = false)

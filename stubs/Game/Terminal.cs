@@ -11,7 +11,6 @@ public class TerminalNode : ScriptableObject
 {
     public string displayText;
     public string creatureName;
-    public int creatureFileID = -1;
     public VideoClip displayVideo;
     public int playSyncedClip = -1;
 }

@@ -28,7 +28,6 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
         public bool IsOwner => NetworkObject == null || NetworkObject.IsOwner;
-        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
 
         public virtual void OnDestroy()
         {

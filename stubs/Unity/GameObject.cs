@@ -19,10 +19,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public int layer;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             objectName = name;
@@ -34,15 +30,12 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public Scene scene => new Scene(transform.root.gameObject.sceneData);
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         // in a scene and active: it gets Unity's messages
         internal bool Running => !destroyed && scene.IsValid() && activeInHierarchy;
-
-        public bool CompareTag(string other) => tag == other;
 
         public void SetActive(bool value)
         {
@@ -136,7 +129,6 @@ namespace UnityEngine
 
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
-        public string tag => owner.tag;
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
@@ -144,7 +136,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
-        public bool CompareTag(string other) => owner.CompareTag(other);
 
         internal void DestroyComponent()
         {
@@ -250,11 +241,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null) routine.done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine routine in Frames.coroutines.Where(c => c.owner == this)) routine.done = true;
         }
     }
 

@@ -32,14 +32,14 @@ namespace UnityEngine.AI
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
-            BoxCollider[] solid = Physics.Boxes(~0, QueryTriggerInteraction.Ignore).ToArray();
+            Bounds[] solid = Physics.Boxes(~0, QueryTriggerInteraction.Ignore).Select(b => b.bounds).ToArray();
             float best = maxDistance;
-            foreach (BoxCollider box in solid)
+            for (int i = 0; i < solid.Length; i++)
             {
-                Bounds bounds = box.bounds;
+                Bounds bounds = solid[i];
                 var top = new Vector3(Mathf.Clamp(sourcePosition.x, bounds.min.x, bounds.max.x), bounds.max.y, Mathf.Clamp(sourcePosition.z, bounds.min.z, bounds.max.z));
                 float distance = Vector3.Distance(top, sourcePosition);
-                if (distance > best || solid.Any(other => other != box && other.bounds.Contains(top + Vector3.up * 0.05f))) continue;
+                if (distance > best || solid.Where((other, j) => j != i).Any(other => other.Contains(top + Vector3.up * 0.05f))) continue;
                 best = distance;
                 hit = new NavMeshHit { position = top, distance = distance, hit = true };
             }
@@ -64,7 +64,6 @@ namespace UnityEngine.AI
         public float height = 2f;
         public float stoppingDistance;
         public bool updateRotation = true;
-        public bool isStopped;
         public Vector3 velocity;
         [System.NonSerialized] private bool hasPath;
 
@@ -90,14 +89,12 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void ResetPath() => hasPath = false;
-
         private void Update()
         {
             Vector3 to = destination - transform.position;
             to.y = 0f;
             float step = speed * Time.deltaTime;
-            if (!hasPath || isStopped || step <= 0f || to.magnitude <= stoppingDistance)
+            if (!hasPath || step <= 0f || to.magnitude <= stoppingDistance)
             {
                 velocity = Vector3.zero;
                 return;

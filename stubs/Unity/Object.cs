@@ -12,13 +12,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 
@@ -111,26 +104,12 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, default, default);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, default, default);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
-
         // a new instance of each object and component, its public and serialized fields copied,
-        // references into the cloned hierarchy pointed at the clones
-        private static Object Clone(Object original, Transform parent, bool place, Vector3 position, Quaternion rotation)
+        // references into the cloned hierarchy pointed at the clones; placed before it wakes
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var map = new Dictionary<Object, Object>();
-            GameObject source = original is Component component ? component.gameObject : original as GameObject;
-            if (source == null)
-            {
-                Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                map[original] = copy;
-                CopyFields(original, copy, map);
-                copy.objectName = original.name + "(Clone)";
-                return copy;
-            }
+            GameObject source = original is Component component ? component.gameObject : (GameObject)(Object)original;
 
             bool wasBuilding = building;
             building = true;
@@ -148,11 +127,10 @@ namespace UnityEngine
                 CopyFields(pair.Key, pair.Value, map);
             }
             root.objectName = source.objectName + "(Clone)";
-            if (parent != null) root.transform.SetParent(parent, false);
-            else if (!building) root.sceneData = SceneManager.active;
-            if (place) root.transform.SetPositionAndRotation(position, rotation);
+            if (!building) root.sceneData = SceneManager.active;
+            root.transform.SetPositionAndRotation(position, rotation);
             root.WakeTree();
-            return map[original];
+            return (T)map[original];
         }
 
         private static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
@@ -174,7 +152,7 @@ namespace UnityEngine
             return clone;
         }
 
-        internal static void CopyFields(object source, object target, Dictionary<Object, Object> map)
+        private static void CopyFields(object source, object target, Dictionary<Object, Object> map)
         {
             for (Type type = target.GetType(); type != null && type != typeof(Object); type = type.BaseType)
             {
@@ -227,8 +205,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
-
-        public static void LogError(object message) => Console.Error.WriteLine(message);
 
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }

@@ -52,13 +52,11 @@ namespace UnityEngine
     public class CharacterController : Collider
     {
         public float height = 2f;
-        public float radius = 0.5f;
     }
 
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public bool isKinematic;
 
         public Vector3 position
         {

@@ -50,8 +50,6 @@ namespace UnityEngine
             return new Quaternion(Num.Quaternion.Normalize(Num.Quaternion.CreateFromRotationMatrix(m)));
         }
 
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
         public static Quaternion Inverse(Quaternion q) => new Quaternion(Num.Quaternion.Inverse(q.N));
 
         public static float Dot(Quaternion a, Quaternion b) => Num.Quaternion.Dot(a.N, b.N);

@@ -14,7 +14,6 @@ namespace UnityEngine.SceneManagement
             this.data = data;
         }
 
-        public string name => data?.name;
         public bool isLoaded => data != null && data.loaded;
         public bool IsValid() => data != null;
 
@@ -61,8 +60,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static Scene CreateScene(string sceneName) => new Scene(Add(sceneName));
-
-        public static Scene GetActiveScene() => new Scene(active);
 
         public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.name == name && s.loaded));
 

@@ -35,7 +35,6 @@ namespace UnityEngine
 
     public class CanvasGroup : Component
     {
-        public float alpha = 1f;
     }
 
     public static class RectTransformUtility
