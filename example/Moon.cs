@@ -37,6 +37,7 @@ public static class Moon
 
         Player = new GameObject("Player").AddComponent<PlayerControllerB>();
         Player.gameObject.layer = 3;
+        Player.gameObject.tag = "Player";
         Player.isPlayerControlled = true;
         Player.thisPlayerBody = Player.transform;
         Player.thisController = Player.gameObject.AddComponent<CharacterController>();

@@ -1,5 +1,6 @@
 // Stand-in for Lethal Company's enemy base: states switched through its Rpcs, the AI interval on its owner,
-// its agent moved to the destination it set, hits relayed to the owner, stun counted down, death.
+// its agent moved to the destination it set, a touching player handed on, hits relayed to the owner,
+// stun heard and counted down, death.
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -33,6 +34,17 @@ public class EnemyAINestSpawnObject : MonoBehaviour
     private void Awake() => RoundManager.Instance?.enemyNestSpawnObjects.Add(this);
 
     private void OnDestroy() => RoundManager.Instance?.enemyNestSpawnObjects.Remove(this);
+}
+
+// the enemy's touch trigger: a player's collider inside it is handed to the enemy
+public class EnemyAICollisionDetect : MonoBehaviour
+{
+    public EnemyAI mainScript;
+
+    private void OnTriggerStay(Collider other)
+    {
+        if (other.gameObject.tag == "Player") mainScript.OnCollideWithPlayer(other);
+    }
 }
 
 public class ScanNodeProperties : MonoBehaviour
@@ -161,6 +173,7 @@ public abstract class EnemyAI : NetworkBehaviour
     {
         stunNormalizedTimer = setToStunned ? setToStunTime : 0f;
         stunnedByPlayer = setToStunned ? setStunnedByPlayer : null;
+        if (setToStunned && enemyType.stunSFX != null) creatureVoice.PlayOneShot(enemyType.stunSFX);
     }
 
     public virtual void KillEnemy(bool destroy = false)

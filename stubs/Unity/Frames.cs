@@ -19,7 +19,7 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<(Object target, float at)> destroyAt = new List<(Object, float)>();
 
-        // runs frames as Unity's player loop does: Start before the first Update, Update,
+        // runs frames as Unity's player loop does: Start before the first Update, the trigger messages, Update,
         // coroutines, LateUpdate, the UI's mesh rebuild, then the objects destroyed this frame
         public static void Run(int frames = 1, float step = 0.02f)
         {
@@ -35,6 +35,7 @@ namespace UnityEngine
                     behaviour.started = true;
                     behaviour.Message("Start");
                 }
+                Triggers();
                 Send("Update");
                 foreach (Coroutine coroutine in coroutines.ToList()) coroutine.Step();
                 coroutines.RemoveAll(c => c.done);
@@ -68,6 +69,19 @@ namespace UnityEngine
             foreach (Behaviour behaviour in Running())
             {
                 if (behaviour.started && behaviour.isActiveAndEnabled && !behaviour.destroyed) behaviour.Message(message);
+            }
+        }
+
+        // OnTriggerStay on the object of each trigger box that a character controller stands in
+        private static void Triggers()
+        {
+            List<CharacterController> controllers = GameObject.live.Where(g => g.Running).SelectMany(g => g.GetComponents<CharacterController>()).Where(c => c.enabled).ToList();
+            foreach (BoxCollider trigger in Physics.Boxes(~0, QueryTriggerInteraction.Collide).Where(b => b.isTrigger).ToList())
+            {
+                foreach (CharacterController controller in controllers.Where(c => c.bounds.Intersects(trigger.bounds)))
+                {
+                    foreach (Behaviour behaviour in trigger.gameObject.GetComponents<Behaviour>().Where(b => b.started && b.isActiveAndEnabled)) behaviour.Message("OnTriggerStay", controller);
+                }
             }
         }
     }

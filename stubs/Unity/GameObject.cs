@@ -196,13 +196,13 @@ namespace UnityEngine
         }
 
         // Unity's messages are found by name, private ones too
-        internal void Message(string name)
+        internal void Message(string name, params object[] arguments)
         {
-            MethodInfo method = Find(GetType(), name);
+            MethodInfo method = Find(GetType(), name, arguments.Length);
             if (method == null) return;
             try
             {
-                method.Invoke(this, null);
+                method.Invoke(this, arguments);
             }
             catch (TargetInvocationException exception)
             {
@@ -210,9 +210,10 @@ namespace UnityEngine
             }
         }
 
-        internal bool Has(string name) => Find(GetType(), name) != null;
+        internal bool Has(string name) => Find(GetType(), name, 0) != null;
 
-        private static MethodInfo Find(Type type, string name)
+        // a message name always takes the same arguments (OnTriggerStay its collider), so the name keys the cache
+        private static MethodInfo Find(Type type, string name, int arguments)
         {
             lock (messages)
             {
@@ -220,7 +221,7 @@ namespace UnityEngine
                 MethodInfo found = null;
                 for (Type t = type; t != null && found == null; t = t.BaseType)
                 {
-                    found = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == arguments);
                 }
                 messages[(type, name)] = found;
                 return found;

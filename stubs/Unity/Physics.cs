@@ -52,6 +52,10 @@ namespace UnityEngine
     public class CharacterController : Collider
     {
         public float height = 2f;
+        public float radius = 0.5f;
+
+        // a standing body: its height and radius on its transform
+        public override Bounds bounds => new Bounds(transform.position + Vector3.up * (height / 2f), new Vector3(radius * 2f, height, radius * 2f));
     }
 
     public class Rigidbody : Component

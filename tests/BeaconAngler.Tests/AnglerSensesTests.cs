@@ -91,6 +91,19 @@ public class AnglerSensesTests
     }
 
     [Fact]
+    public void ASilentPlayerInItsWayIsFeltOnTouchAndLungedAt()
+    {
+        AnglerfishAI angler = Walking();
+        // an AI interval later it is on its way; no noise: only its Collision trigger can tell it the player is there
+        Frames.Run(12);
+        Stand(angler, LampTrap.Flat(angler.destination - angler.transform.position).normalized * 12f);
+        var seen = new List<int>();
+        Assert.True(Watch(angler, seen, () => Moon.Player.isPlayerDead, 10f));
+        Assert.Equal(new[] { 1, AnglerfishAI.lungeState }, seen);
+        Assert.Equal(CauseOfDeath.Mauling, Moon.Player.causeOfDeath);
+    }
+
+    [Fact]
     public void LoudNoiseOverwhelmsItIntoRecoilBackingOffFlightTurnAndRoaming()
     {
         AnglerfishAI angler = Walking();
@@ -183,6 +196,7 @@ public class AnglerSensesTests
         Frames.Run(50);
         Stand(angler, new Vector3(-25f, 0f, 0f));
         angler.SetEnemyStunned(true, 2f, Moon.Player);
+        Assert.Equal(angler.grugSound, angler.creatureVoice.played.Last());
         Frames.Run(15);
         Vector3 held = angler.transform.position;
         Assert.True(World.RunUntil(() => angler.stunNormalizedTimer <= 0f, 2f));
