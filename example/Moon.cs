@@ -78,6 +78,9 @@ public static class Moon
             MeshRenderer mesh = pole.AddComponent<MeshRenderer>();
             mesh.sharedMaterial = poleMaterial;
             mesh.localBounds = new Bounds(new Vector3(0f, 3f, 0f), new Vector3(0.3f, 6f, 0.3f));
+            BoxCollider post = pole.AddComponent<BoxCollider>();
+            post.center = new Vector3(0f, 3f, 0f);
+            post.size = new Vector3(0.3f, 6f, 0.3f);
             Light light = Child(pole, "Light", new Vector3(0f, 5.6f, 0f)).AddComponent<Light>();
             light.intensity = 3f;
             light.gameObject.AddComponent<HDAdditionalLightData>();

@@ -28,7 +28,8 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        // the nearest point on top of a solid box, unless another box covers it
+        // the nearest point on top of a solid box; where another box covers it (a post), the nearest point
+        // of that top beside the covering box, as a navmesh carved around it has it
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = default;
@@ -38,12 +39,36 @@ namespace UnityEngine.AI
             {
                 Bounds bounds = solid[i];
                 var top = new Vector3(Mathf.Clamp(sourcePosition.x, bounds.min.x, bounds.max.x), bounds.max.y, Mathf.Clamp(sourcePosition.z, bounds.min.z, bounds.max.z));
+                int cover = Cover(solid, i, top);
+                if (cover >= 0)
+                {
+                    // out of the covering box's footprint along x or z, still on this top
+                    Bounds post = solid[cover];
+                    Vector3[] beside =
+                    {
+                        new Vector3(post.min.x - 0.01f, top.y, top.z), new Vector3(post.max.x + 0.01f, top.y, top.z),
+                        new Vector3(top.x, top.y, post.min.z - 0.01f), new Vector3(top.x, top.y, post.max.z + 0.01f)
+                    };
+                    Vector3[] open = beside.Where(p => p.x >= bounds.min.x && p.x <= bounds.max.x && p.z >= bounds.min.z && p.z <= bounds.max.z && Cover(solid, i, p) < 0).ToArray();
+                    if (open.Length == 0) continue;
+                    top = open.OrderBy(p => Vector3.Distance(p, sourcePosition)).First();
+                }
                 float distance = Vector3.Distance(top, sourcePosition);
-                if (distance > best || solid.Where((other, j) => j != i).Any(other => other.Contains(top + Vector3.up * 0.05f))) continue;
+                if (distance > best) continue;
                 best = distance;
                 hit = new NavMeshHit { position = top, distance = distance, hit = true };
             }
             return hit.hit;
+        }
+
+        // the box other than the i-th that covers a point on the i-th's top, or -1
+        private static int Cover(Bounds[] solid, int i, Vector3 point)
+        {
+            for (int j = 0; j < solid.Length; j++)
+            {
+                if (j != i && solid[j].Contains(point + Vector3.up * 0.05f)) return j;
+            }
+            return -1;
         }
 
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)

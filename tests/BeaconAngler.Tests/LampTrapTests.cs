@@ -33,6 +33,8 @@ public class LampTrapTests
         // the moon's real lamps in the order the walk from the ship passes them
         GameObject[] lamps = darkened[0].transform.parent.Cast<Transform>().Where(t => t.name.StartsWith("GuidancePole"))
             .OrderBy(t => t.position.magnitude).Select(t => t.gameObject).ToArray();
+        // the lamps' posts are left out of what a branch crosses
+        Assert.All(lamps, l => Assert.Contains(l.GetComponent<BoxCollider>(), LampTrap.lampColliders));
 
         // six trail points: five poles, then the body; all well off the moon's straight line of lamps
         Assert.Equal(5, poles.Length);
