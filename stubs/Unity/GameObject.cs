@@ -153,7 +153,7 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<(Type, string, int), MethodInfo> messages = new Dictionary<(Type, string, int), MethodInfo>();
 
         [SerializeField] private bool m_Enabled = true;
         [NonSerialized] internal bool awoken;
@@ -210,20 +210,17 @@ namespace UnityEngine
             }
         }
 
-        internal bool Has(string name) => Find(GetType(), name, 0) != null;
-
-        // a message name always takes the same arguments (OnTriggerStay its collider), so the name keys the cache
         private static MethodInfo Find(Type type, string name, int arguments)
         {
             lock (messages)
             {
-                if (messages.TryGetValue((type, name), out MethodInfo cached)) return cached;
+                if (messages.TryGetValue((type, name, arguments), out MethodInfo cached)) return cached;
                 MethodInfo found = null;
                 for (Type t = type; t != null && found == null; t = t.BaseType)
                 {
                     found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).FirstOrDefault(m => m.Name == name && m.GetParameters().Length == arguments);
                 }
-                messages[(type, name)] = found;
+                messages[(type, name, arguments)] = found;
                 return found;
             }
         }
