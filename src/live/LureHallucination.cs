@@ -272,6 +272,9 @@ public class LureHallucination : MonoBehaviour {
 
   // reset all state (effect off, grabbed, or no player)
   private void ReleasePlayer() {
+    // give back the world sound and the lamp's glow that the effect took
+    if (depth > 0f && SoundManager.Instance != null) SoundManager.Instance.SetDiageticMasterVolume(0f);
+    foreach (AnglerfishAI a in AnglerfishAI.allAnglers) { if (a != null) a.localLureBoost = 0f; }
     hudGlitch = 0f;
     hudAlpha = 1f;
     ShowHiddenNodes();

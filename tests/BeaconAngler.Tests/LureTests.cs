@@ -143,6 +143,19 @@ public class LureTests
         }
     }
 
+    [Fact]
+    public void TurnedOffMidLureGivesTheSoundAndGlowBack()
+    {
+        AnglerfishAI angler = World.LuringAngler();
+        InFront(angler, 20f, 20f);
+        Assert.True(World.RunUntil(() => Volume < -20f && angler.localLureBoost > 0f, 10f));
+
+        AnglerfishPlugin.LureEnabled.Value = false;
+        Frames.Run(50);
+        Assert.Equal(0f, Volume);
+        Assert.Equal(0f, angler.localLureBoost);
+    }
+
     // an angler on its way to its trap, the local player 10 m beside it
     private static AnglerfishAI OnItsWay()
     {
