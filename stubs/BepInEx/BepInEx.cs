@@ -137,7 +137,8 @@ namespace BepInEx.Configuration
                 {
                     entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
                 }
-                catch (FormatException)
+                // a value that can't be read, too large for its type among them, keeps the default
+                catch (Exception)
                 {
                 }
             }

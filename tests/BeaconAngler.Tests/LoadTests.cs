@@ -14,9 +14,9 @@ public class LoadTests
     public void LoadWritesConfigRegistersEnemyAndItsNestSpawnsOnLanding()
     {
         Moon.Build();
-        // a user's edit already in the file wins over the default
+        // a user's edit already in the file wins over the default; one that can't be read keeps it
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
-        File.WriteAllText(ConfigFile, "[Spawning]\nOtherMoonWeight = 9\n");
+        File.WriteAllText(ConfigFile, "[Spawning]\nOtherMoonWeight = 9\n[Combat]\nHealth = 99999999999\n");
         Moon.LoadPlugin();
 
         string config = File.ReadAllText(ConfigFile);
