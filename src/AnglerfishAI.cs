@@ -102,9 +102,9 @@ public class AnglerfishAI : EnemyAI
     private Vector3 relocateSpot;
 
     private float pendingNoise, nextNoiseReport, nextHeardReport, nextTouchReport, nextVoiceCheck, overwhelmCooldown;
-    private float[] noise = new float[64];
-    private float[] noiseAt = new float[64];
-    private bool[] scaredBy = new bool[64];
+    private float[] noise = new float[maxPlayers];
+    private float[] noiseAt = new float[maxPlayers];
+    private bool[] scaredBy = new bool[maxPlayers];
 
     // ---- noise tracking ----
     private Vector3 heardAt, fleeFrom;
@@ -396,7 +396,7 @@ public class AnglerfishAI : EnemyAI
         const float sinkTime = 1.2f;
         const float riseTime = 0.1f;
         sink = Mathf.MoveTowards(sink, sunk ? 1f : 0f, Time.deltaTime * (sunk ? 1f / sinkTime : 1f / riseTime));
-        tiltWeight = Mathf.MoveTowards(tiltWeight, sunk ? 1f : 0f, Time.deltaTime * (sunk ? 1f / 1.2f : 1f / 0.1f));
+        tiltWeight = Mathf.MoveTowards(tiltWeight, sunk ? 1f : 0f, Time.deltaTime * (sunk ? 1f / sinkTime : 1f / riseTime));
 
         model.localPosition = Vector3.forward * (leapDistance * progression) + Vector3.down * sink;
         model.localRotation = Quaternion.Slerp(Quaternion.identity, groundTilt, tiltWeight);

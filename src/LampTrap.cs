@@ -531,12 +531,12 @@ public class LampTrap : MonoBehaviour
                     for (int i = 1; i < corners.Length; i++) length += Vector3.Distance(corners[i - 1], corners[i]);
 
                     float gap = spacing;
-                    if (length < 6f * gap)
+                    if (length < trailPoints * gap)
                     {
-                        if (tier < 2 || length < 6f * gap * 0.75f) continue;
-                        gap = length / 6f;
+                        if (tier < 2 || length < trailPoints * gap * 0.75f) continue;
+                        gap = length / trailPoints;
                     }
-                    int crossings = WallCrossings(corners, gap * 6f);
+                    int crossings = WallCrossings(corners, gap * trailPoints);
                     if (crossings > 0 && tier < 2) continue;
 
                     List<Vector3> points = new List<Vector3>();

@@ -110,7 +110,7 @@ public class LureHallucination : MonoBehaviour {
       int state = a.currentBehaviourStateIndex;
       // being grabbed by an angler (state 16 + own client id): drop the effect
       // and silence the world
-      if (depth > 0f && state >= 16 && state < 80 && state - 16 == (int)local.playerClientId) {
+      if (depth > 0f && state >= AnglerfishAI.ambushState && state < AnglerfishAI.lungeState && state - AnglerfishAI.ambushState == (int)local.playerClientId) {
         ReleasePlayer();
         if (SoundManager.Instance != null) currentDiageticVolume(SoundManager.Instance) = 0f;
         foreach (AnglerfishAI r in AnglerfishAI.allAnglers) { if (r != null) r.localLureBoost = 0f; }
