@@ -1153,17 +1153,17 @@ public class AnglerfishAI : EnemyAI
 
             var everyone = StartOfRound.Instance.allPlayerScripts;
             int seats = Mathf.Min(everyone.Length, maxPlayers);
-            float standoff = 0f, loudest = 0f;
+            float totalNoise = 0f, loudest = 0f;
             int loudestId = -1, shouting = 0;
             for (int i = 0; i < seats; i++)
                 if (everyone[i] != null && everyone[i].isPlayerControlled && !everyone[i].isPlayerDead)
                 {
                     float n = NoiseOf(i, now);
-                    standoff += n;
+                    totalNoise += n;
                     if (n >= 0.35f) shouting++;
                     if (n > loudest) { loudest = n; loudestId = i; }
                 }
-            if (standoff * (1f + 0.75f * Mathf.Max(0, shouting - 1)) < AnglerfishPlugin.OverwhelmPoints.Value || loudestId < 0)
+            if (totalNoise * (1f + 0.75f * Mathf.Max(0, shouting - 1)) < AnglerfishPlugin.OverwhelmPoints.Value || loudestId < 0)
                 return;
 
             for (int i = 0; i < maxPlayers; i++)
@@ -1427,9 +1427,9 @@ public class AnglerfishAI : EnemyAI
                         break;
                     }
                 }
-                const float trap = 15f;
+                const float backOffDistance = 15f;
                 float walked = LampTrap.Flat(transform.position - fleeFrom).magnitude;
-                if (stateTime > 1.5f && walked >= trap || stateTime > 15f)
+                if (stateTime > 1.5f && walked >= backOffDistance || stateTime > 15f)
                 {
                     SwitchToBehaviourClientRpc(10);
                     break;
@@ -1441,7 +1441,7 @@ public class AnglerfishAI : EnemyAI
                     nextBackSpeedChange = Time.time + Random.Range(0.4f, 1f);
                     backDither = Random.value < 0.2f ? 0f : Random.Range(0.5f, 1.4f);
                 }
-                float panic = Mathf.InverseLerp(trap, trap / 3f, walked);
+                float panic = Mathf.InverseLerp(backOffDistance, backOffDistance / 3f, walked);
                 agent.speed = Mathf.MoveTowards(agent.speed, Mathf.Lerp(1.2f * backDither, AnglerfishPlugin.ChaseSpeed.Value, panic), panic > 0.2f ? 1.5f : 0.5f);
 
                 Vector3 away = LampTrap.Flat(transform.position - fleeFrom);
@@ -1462,12 +1462,12 @@ public class AnglerfishAI : EnemyAI
                     for (int i = 0; i < 20; i++)
                     {
                         Vector3 dir = Quaternion.AngleAxis(Random.Range(-60f, 60f), Vector3.up) * away;
-                        if (!NavMesh.SamplePosition(fleeFrom + dir * Random.Range(90f, 90f + 15f), out var end2, 8f, NavMesh.AllAreas))
+                        if (!NavMesh.SamplePosition(fleeFrom + dir * Random.Range(90f, 90f + 15f), out var endHit, 8f, NavMesh.AllAreas))
                             continue;
                         NavMeshPath check = new NavMeshPath();
-                        if (agent.CalculatePath(end2.position, check) && check.status == NavMeshPathStatus.PathComplete)
+                        if (agent.CalculatePath(endHit.position, check) && check.status == NavMeshPathStatus.PathComplete)
                         {
-                            end = end2.position;
+                            end = endHit.position;
                             break;
                         }
                     }

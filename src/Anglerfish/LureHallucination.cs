@@ -97,8 +97,8 @@ public class LureHallucination : MonoBehaviour {
       return;
     }
     float dt = Time.deltaTime;
-    const float nearM = 45f; // depth 0 at/beyond this distance
-    float farM = AnglerfishPlugin.AmbushRadius.Value; // depth 1 at/within this distance
+    const float outerM = 45f; // depth 0 at/beyond this distance
+    float innerM = AnglerfishPlugin.AmbushRadius.Value; // depth 1 at/within this distance
     int mask = StartOfRound.Instance.collidersAndRoomMaskAndDefault;
     Camera cam = local.gameplayCamera;
     AnglerfishAI best = null;
@@ -119,7 +119,7 @@ public class LureHallucination : MonoBehaviour {
       if (!canOperate || !a.IsLuring()) continue;
       Vector3 toSource = a.lureBase.position - local.transform.position;
       float dist = new Vector2(toSource.x, toSource.z).magnitude; // horizontal distance
-      if (dist >= nearM || Mathf.Abs(toSource.y) > 20f || dist >= bestDist) continue;
+      if (dist >= outerM || Mathf.Abs(toSource.y) > 20f || dist >= bestDist) continue;
       Vector3 eye = cam != null ? cam.transform.position : local.transform.position + Vector3.up * 1.6f;
       if (Physics.Linecast(eye, a.GetLurePoint(), mask, QueryTriggerInteraction.Ignore)
         && Physics.Linecast(eye, a.lureBase.position + Vector3.up * 1.2f, mask, QueryTriggerInteraction.Ignore)) continue; // lamp and base both hidden
@@ -127,12 +127,12 @@ public class LureHallucination : MonoBehaviour {
       bestDist = dist;
     }
     if (best != null) lastLure = best.GetLurePoint();
-    float targetDepth = best != null ? Mathf.InverseLerp(nearM, farM, bestDist) : 0f;
+    float targetDepth = best != null ? Mathf.InverseLerp(outerM, innerM, bestDist) : 0f;
     // builds slowly, drains slowly, collapses fast on death
     depth = Mathf.MoveTowards(depth, targetDepth, dt * (targetDepth > depth ? 0.5f : local.isPlayerDead ? 1.5f : 0.3f));
-    float effDist = Mathf.Lerp(nearM, farM, depth);
-    float intensity = Mathf.InverseLerp(nearM, 6f, effDist);
-    float envelope = Mathf.Sin(Mathf.InverseLerp(40f, farM + 1f, effDist) * Mathf.PI * 0.5f);
+    float effDist = Mathf.Lerp(outerM, innerM, depth);
+    float intensity = Mathf.InverseLerp(outerM, 6f, effDist);
+    float envelope = Mathf.Sin(Mathf.InverseLerp(40f, innerM + 1f, effDist) * Mathf.PI * 0.5f);
     // alignment of the view with the lamp: plain cos of the angle
     float look = -1f;
     if (best != null && cam != null) look = Vector3.Dot(cam.transform.forward, (lastLure - cam.transform.position).normalized);
@@ -140,7 +140,7 @@ public class LureHallucination : MonoBehaviour {
     float lookingTarget = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.86f, 0.97f, look)); // full at 14°
     facing = Mathf.MoveTowards(facing, facingTarget, dt * (facingTarget > facing ? 1.5f : 3f));
     looking = Mathf.MoveTowards(looking, lookingTarget, dt * (lookingTarget > looking ? 1.2f : 2.5f));
-    float pullWeight = Mathf.InverseLerp(28f, farM, effDist) * looking;
+    float pullWeight = Mathf.InverseLerp(28f, innerM, effDist) * looking;
     // the world sound fades as the lamp looms
     if (intensity > 0f && SoundManager.Instance != null)
       SoundManager.Instance.SetDiageticMasterVolume(-70f * Mathf.Pow(intensity, 1.3f));
@@ -155,21 +155,21 @@ public class LureHallucination : MonoBehaviour {
       // facing the lamp turns body and view toward it, rate from 3 to 60°/s
       float turn = envelope * facing;
       if (turn > 0.001f && cam != null && !local.isPlayerDead && !busy && !local.isClimbingLadder) {
-        float positionCap = Mathf.Lerp(3f, 60f, turn * turn);
+        float turnRate = Mathf.Lerp(3f, 60f, turn * turn);
         Vector3 toSource = lastLure - cam.transform.position;
         Vector3 want = LampTrap.Flat(toSource);
         if (want.sqrMagnitude >= 0.01f) {
           Transform body = local.thisPlayerBody != null ? local.thisPlayerBody : local.transform;
-          body.Rotate(0f, EaseAngle(Vector3.SignedAngle(LampTrap.Flat(body.forward), want, Vector3.up), positionCap, dt), 0f, Space.World);
+          body.Rotate(0f, EaseAngle(Vector3.SignedAngle(LampTrap.Flat(body.forward), want, Vector3.up), turnRate, dt), 0f, Space.World);
           float pitch = -Mathf.Atan2(toSource.y, want.magnitude) * Mathf.Rad2Deg;
           ref float up = ref cameraUp(local);
-          up = Mathf.Clamp(up + EaseAngle(pitch - up, positionCap * 0.6f, dt), -80f, 60f);
+          up = Mathf.Clamp(up + EaseAngle(pitch - up, turnRate * 0.6f, dt), -80f, 60f);
           var e = cam.transform.localEulerAngles;
           cam.transform.localEulerAngles = new Vector3(up, e.y, e.z);
         }
       }
     }
-    float padVol = 0.7f * Mathf.Pow(Mathf.InverseLerp(nearM, 10f, effDist), 1.2f);
+    float padVol = 0.7f * Mathf.Pow(Mathf.InverseLerp(outerM, 10f, effDist), 1.2f);
     if (AnglerfishPlugin.lurePad != null) {
       if (padVol <= 0.001f) {
         if (pad.isPlaying) pad.Stop();
@@ -247,9 +247,9 @@ public class LureHallucination : MonoBehaviour {
       if (hud.UIAudio != null && hud.scanSFX != null) hud.UIAudio.PlayOneShot(hud.scanSFX);
       nextAutoScan = Time.time + 3.5f;
     }
-    hudGlitch = Mathf.Clamp01(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(nearM * 0.7f, farM + 1f, effDist)));
+    hudGlitch = Mathf.Clamp01(Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(outerM * 0.7f, innerM + 1f, effDist)));
     // HUD fades toward 30% as the lamp looms
-    hudAlpha = Mathf.Clamp01(Mathf.Lerp(1f, 0.3f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(20f, farM + 1f, effDist))));
+    hudAlpha = Mathf.Clamp01(Mathf.Lerp(1f, 0.3f, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(20f, innerM + 1f, effDist))));
     foreach (AnglerfishAI a in AnglerfishAI.allAnglers)
       if (a != null) a.localLureBoost = a == best ? envelope : 0f;
   }
