@@ -357,7 +357,7 @@ public class AnglerfishAI : EnemyAI
                         Bleed(true);
                     if (PassedTime(biteTime) || PassedTime(stepAt + eatCatchTime + 0.06666667f))
                         SetDrip(true);
-                    if ((PassedTime(stepAt + eatReleaseTime)) || PassedTime(stepAt + eatDuration - 0.3f))
+                    if (PassedTime(stepAt + eatReleaseTime) || PassedTime(stepAt + eatDuration - 0.3f))
                         SetDrip(false);
                 }
                 break;
@@ -534,7 +534,7 @@ public class AnglerfishAI : EnemyAI
                     int v;
                     do v = Random.Range(0, voiceClips.Length); while (voiceClips.Length > 1 && v == lastVoice);
                     lastVoice = v;
-                    creatureVoice.pitch = Mathf.Clamp(0.97f, 0.85f, 1.1f) * Random.Range(0.9f, 1.06f);
+                    creatureVoice.pitch = 0.97f * Random.Range(0.9f, 1.06f);
                     creatureVoice.clip = voiceClips[v];
                     creatureVoice.volume = Random.Range(0.92f, 1f);
                     creatureVoice.Play();
@@ -554,8 +554,7 @@ public class AnglerfishAI : EnemyAI
             {
                 // within reach of the coil's head OR of the lure
                 Vector3 p = LampTrap.Flat(player.transform.position);
-                Vector3 axis = LampTrap.Flat(transform.forward);
-                Vector3 dir = axis.normalized;
+                Vector3 dir = LampTrap.Flat(transform.forward).normalized;
                 Vector3 coilFront = LampTrap.Flat(transform.position) - dir * (size * 0.45f);
                 Vector3 span = dir * (size * 0.9f);
                 float u = span.sqrMagnitude > 1e-6f ? Mathf.Clamp01(Vector3.Dot(p - coilFront, span) / span.sqrMagnitude) : 0f;
@@ -690,7 +689,7 @@ public class AnglerfishAI : EnemyAI
     private void PlayVoice(AudioClip clip, float minPitch, float maxPitch)
     {
         creatureVoice.Stop();
-        creatureVoice.pitch = Mathf.Clamp(0.97f, 0.85f, 1.1f) * Random.Range(minPitch, maxPitch);
+        creatureVoice.pitch = 0.97f * Random.Range(minPitch, maxPitch);
         creatureVoice.clip = clip;
         creatureVoice.volume = 1f;
         creatureVoice.Play();
@@ -705,7 +704,7 @@ public class AnglerfishAI : EnemyAI
         if (recentSteps.Count > Mathf.Min(4, footsteps.Length - 1))
             recentSteps.RemoveAt(0);
 
-        footstepAudio.pitch = Mathf.Clamp(0.964f, 0.8f, 1.1f) * Random.Range(0.93f, 1.05f) / Mathf.Lerp(1f, 1.12f, weight - 1f);
+        footstepAudio.pitch = 0.964f * Random.Range(0.93f, 1.05f) / Mathf.Lerp(1f, 1.12f, weight - 1f);
         footstepAudio.PlayOneShot(footsteps[index], Mathf.Lerp(0.9f, 1.25f, weight - 1f) * Random.Range(0.9f, 1f));
         if (weight >= 1f)
             WalkieTalkie.TransmitOneShotAudio(footstepAudio, footsteps[index], 0.6f);
