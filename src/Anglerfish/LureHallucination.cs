@@ -113,7 +113,6 @@ public class LureHallucination : MonoBehaviour {
       if (depth > 0f && state >= AnglerfishAI.ambushState && state < AnglerfishAI.lungeState && state - AnglerfishAI.ambushState == (int)local.playerClientId) {
         ReleasePlayer();
         if (SoundManager.Instance != null) currentDiageticVolume(SoundManager.Instance) = 0f;
-        foreach (AnglerfishAI r in AnglerfishAI.allAnglers) { if (r != null) r.localLureBoost = 0f; }
         return;
       }
       if (!canOperate || !a.IsLuring()) continue;
